@@ -30,6 +30,11 @@ namespace PosManager
             get { return false; }
         }
 
+        public bool CancelPurchase()
+        {
+            return false;
+        }
+
         /// <summary>
         /// LAN constructor; timeout goes to PosCommander.Init unchanged, unlike the Parsian setup
         /// in PosManager, which multiplies by 1000.

@@ -23,6 +23,11 @@ namespace PosManager
             get { return false; }
         }
 
+        public bool CancelPurchase()
+        {
+            return false;
+        }
+
         public IranKish(string serialNo, string acceptorId
             , string terminalId, string comPort, int responseTimeout)
         {
