@@ -110,7 +110,6 @@ namespace PosManager
 
             try
             {
-                serialPort.ReceivedBytesThreshold = 4;
                 int readBytes = 0;
                 // Read can return fewer bytes than asked for, so the loop continues until all four
                 // header bytes have arrived.
@@ -123,7 +122,6 @@ namespace PosManager
                 // The header is an ASCII decimal length. For example, "0123" means 123 more bytes
                 // follow.
                 int _streamSize = int.Parse(Encoding.ASCII.GetString(len));
-                serialPort.ReceivedBytesThreshold = _streamSize;
                 buffer = new byte[_streamSize];
                 readBytes = 0;
                 do
