@@ -128,6 +128,7 @@ namespace PosManager
                 response.Success = posResultEventArgs.IsSuccessful && posResultEventArgs.ResponseCode == "00";
                 response.TerminalNumber = posResultEventArgs.TerminalID;
                 response.TrackingNumber = posResultEventArgs.TraceNumber;
+                response.ReferenseNumber = authorizationId;
             }
             ResponseEvent(PosType.BankSaman, response);
 
