@@ -326,6 +326,7 @@ namespace PosManager
         private void Bank_ResponseEvent(PosType posType, Response response)
         {
             _posType = null;
+            response.PosType = posType;
             ResponseEvent(posType, response);
         }
 
