@@ -59,6 +59,7 @@ namespace PosTerminal
         public void StartTcp(int port)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             new Thread(() =>
             {
