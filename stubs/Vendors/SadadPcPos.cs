@@ -44,8 +44,9 @@ namespace Sadad.PcPos.Core
         public void AsyncSaleTransaction()
         {
             string amount = Amount;
+            string portName = ComPortName;
             int timeout = ResponseTimeOut != null ? ResponseTimeOut[0] : TerminalLink.DefaultTimeout;
-            TerminalLink saleLink = TerminalLink.Serial(ComPortName, null);
+            TerminalLink saleLink = TerminalLink.Serial(portName, null);
             aborted = false;
             link = saleLink;
             new Thread(() =>
@@ -76,7 +77,7 @@ namespace Sadad.PcPos.Core
                         posResult.TerminalId = answer["TM"];
                     }
                     else
-                        posResult.PcPosStatus = result == LinkResult.NotOpened ? "Port " + ComPortName + " could not be opened"
+                        posResult.PcPosStatus = result == LinkResult.NotOpened ? "Port " + portName + " could not be opened"
                             : result == LinkResult.TimedOut ? "The terminal did not answer in time" : "The link to the terminal broke";
                 }
                 if (OnSaleResult != null)

@@ -90,8 +90,9 @@ namespace Vendors
                 return LinkResult.NotOpened;
             try
             {
-                while (Available() > 0)
-                    stream.Read(new byte[Available()], 0, Available());
+                int waiting;
+                while ((waiting = Available()) > 0)
+                    stream.Read(new byte[waiting], 0, waiting);
                 Send(Field("RQ", Field("PR", "000000") + Field("AM", amount)));
                 string text = Receive(timeout);
                 if (text == null)
@@ -170,8 +171,8 @@ namespace Vendors
         /// <summary>The terminal's TI (yyyyMMddHHmmss) split into date yyyyMMdd and time HHmmss.</summary>
         public static void SplitTime(string time, out string date, out string clock)
         {
-            date = time.Substring(0, Math.Min(8, time.Length));
-            clock = time.Substring(date.Length);
+            date = time.Substring(0, 8);
+            clock = time.Substring(8);
         }
 
         public void Close()
