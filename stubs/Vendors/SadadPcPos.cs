@@ -65,7 +65,7 @@ namespace Sadad.PcPos.Core
                     {
                         posResult.ResponseCode = answer["RS"];
                         posResult.PcPosStatus = "Done";
-                        posResult.ResponseCodeMessage = answer["RS"] == "00" ? "Approved" : "Refused by the terminal, code " + answer["RS"];
+                        posResult.ResponseCodeMessage = TerminalLink.Describe(answer);
                         posResult.Amount = answer["AM"];
                         posResult.CardNo = answer["PN"];
                         string date, time;

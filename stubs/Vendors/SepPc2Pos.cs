@@ -58,7 +58,7 @@ namespace Sep.Pc2Pos.Infrastructure
                 ReturnPAN = answer["PN"],
                 TxnDate = answer["TI"],
                 ResponseCode = answer["RS"],
-                ResponseDescription = answer["RS"] == "00" ? "Approved" : "Refused by the terminal, code " + answer["RS"],
+                ResponseDescription = TerminalLink.Describe(answer),
                 IsSuccessful = answer["RS"] == "00",
                 TerminalID = answer["TM"],
                 TraceNumber = answer["TR"]

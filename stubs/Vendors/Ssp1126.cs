@@ -61,7 +61,7 @@ namespace SSP1126.PcPos.Infrastructure
                     if (result == LinkResult.Answered)
                     {
                         posResult.ResponseCode = answer["RS"];
-                        posResult.ResponseDescription = answer["RS"] == "00" ? "Approved" : "Refused by the terminal, code " + answer["RS"];
+                        posResult.ResponseDescription = TerminalLink.Describe(answer);
                         posResult.PaidAmount = answer["AM"];
                         posResult.CardNumberMask = answer["PN"];
                         posResult.TxnDate = answer["TI"];

@@ -168,6 +168,12 @@ namespace Vendors
             return fields;
         }
 
+        /// <summary>What the answer's RS says, in words.</summary>
+        public static string Describe(Dictionary<string, string> answer)
+        {
+            return answer["RS"] == "00" ? "Approved" : "Refused by the terminal, code " + answer["RS"];
+        }
+
         /// <summary>The terminal's TI (yyyyMMddHHmmss) split into date yyyyMMdd and time HHmmss.</summary>
         public static void SplitTime(string time, out string date, out string clock)
         {
