@@ -85,17 +85,17 @@ namespace PosManager
 
             XmlTextReader textReader = new XmlTextReader(new StringReader(responseString));
 
-            // Any of these elements missing from the reply gives a null lookup and a
-            // NullReferenceException; Amount and RespCode must also parse as integers.
-            posResponse.ReferenseNumber = list["RRN"].ToString();
+            // A text element missing from the reply, as in a refusal without card or reference,
+            // is left null; Amount and RespCode must be present and parse as integers.
+            posResponse.ReferenseNumber = (string)list["RRN"];
             posResponse.ErrorCode = int.Parse(list["RespCode"].ToString());
-            posResponse.TrackingNumber = list["TraceNo"].ToString();
+            posResponse.TrackingNumber = (string)list["TraceNo"];
             // Date and time are joined as they arrive with a single space, not reformatted like
             // the BankShahr output.
             posResponse.DateTime = list["TransactionDate"] + " " + list["TransactionTime"];
             posResponse.Amount = int.Parse(list["Amount"].ToString());
-            posResponse.TerminalNumber = list["TerminalId"].ToString();
-            posResponse.CardNumber = list["Pan"].ToString();
+            posResponse.TerminalNumber = (string)list["TerminalId"];
+            posResponse.CardNumber = (string)list["Pan"];
             // Only RespCode 0 counts as success; codes not listed stay failed with an empty
             // description.
             posResponse.Success = false;

@@ -29,13 +29,15 @@ namespace PosManager.Tests
         }
 
         [Theory]
-        [InlineData("0", true, null)]
-        [InlineData("-998", false, "زمان تراکنش به پایان رسیده است")]
-        [InlineData("51", false, null)]
-        public void IranKish_maps_the_answer_code(string code, bool success, string description)
+        [InlineData("0", true, null, true)]
+        [InlineData("-998", false, "زمان تراکنش به پایان رسیده است", true)]
+        [InlineData("51", false, null, true)]
+        [InlineData("-1", false, "عملیات لغو شد", false)]
+        public void IranKish_maps_the_answer_code(string code, bool success, string description, bool withCardAndReference)
         {
-            string answer = "<Response><RespCode>" + code + "</RespCode><Amount>15000</Amount><Pan>603799******7890</Pan>"
-                + "<RRN>000000000001</RRN><TraceNo>000001</TraceNo><TransactionDate>20261213</TransactionDate>"
+            string answer = "<Response><RespCode>" + code + "</RespCode><Amount>15000</Amount>"
+                + (withCardAndReference ? "<Pan>603799******7890</Pan><RRN>000000000001</RRN><TraceNo>000001</TraceNo>" : "")
+                + "<TransactionDate>20261213</TransactionDate>"
                 + "<TransactionTime>101500</TransactionTime><TerminalId>12345678</TerminalId></Response>";
 
             Response response = new IranKish("SN1", "ACC1", "12345678", "/dev/no-such-port", 1000).BuildResponse(answer);
