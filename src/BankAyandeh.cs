@@ -146,9 +146,9 @@ namespace PosManager
             Initialize();
             if (initialized)
             {
-                // amount.ToString() follows the current culture. A whole value such as 15000m
-                // gives "15000".
-                _PcPosFactory.PcStarterPurchase(amount.ToString(), string.Empty, additionalData, "");
+                // The invariant culture keeps the amount text free of the current culture's
+                // separators; a whole value such as 15000m gives "15000".
+                _PcPosFactory.PcStarterPurchase(amount.ToString(System.Globalization.CultureInfo.InvariantCulture), string.Empty, additionalData, "");
             }
         }
     }

@@ -109,7 +109,7 @@ namespace PosManager
             Response response = new Response();
             if (initialized)
             {
-                var res = txn.Debits_Goods_And_Service("1", amount.ToString(), "", "", "");
+                var res = txn.Debits_Goods_And_Service("1", amount.ToString(System.Globalization.CultureInfo.InvariantCulture), "", "", "");
                 // 100 is the only return code treated as success. Every other code is passed to
                 // GetErrorDescription.
                 if (res.ReturnCode == 100)

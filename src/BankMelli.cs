@@ -111,7 +111,7 @@ namespace PosManager
                     PcPos.ClearMultiSaleId();
                     PcPos.ClearOrderId();
                     PcPos.ClearSaleId();
-                    PcPos.Amount = amount.ToString();
+                    PcPos.Amount = amount.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     PcPos.RetryTimeOut = retryTimeOut;
                     PcPos.ResponseTimeOut = responseTimeout;
                     PcPos.ComPortName = portName;

@@ -64,7 +64,7 @@ namespace PosManager
             {
                 // Blocks until the terminal answers. The Arabic code page and vendor-only printing
                 // are used.
-                var res = _posManager.Purchase(amount.ToString(), "", CodePages.Arabic, PrintTypes.JustVendor);
+                var res = _posManager.Purchase(amount.ToString(System.Globalization.CultureInfo.InvariantCulture), "", CodePages.Arabic, PrintTypes.JustVendor);
                 response.ErrorCode = res.ErrorCode;
                 response.ErrorDescription = GetErrorDescription(res);
 
