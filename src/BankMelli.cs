@@ -124,6 +124,7 @@ namespace PosManager
                 catch (Exception ex)
                 {
                     response.ErrorDescription = ex.Message;
+                    ResponseEvent(PosType.BankMelli, response);
                 }
             }
         }
