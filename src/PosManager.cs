@@ -321,17 +321,18 @@ namespace PosManager
 
         /// <summary>
         /// Every device response, and every caught failure, passes through here before reaching the
-        /// caller. It runs on the worker thread and throws if ResponseEvent has no subscribers.
+        /// caller. It runs on the worker thread.
         /// </summary>
         private void Bank_ResponseEvent(PosType posType, Response response)
         {
             _posType = null;
             response.PosType = posType;
-            ResponseEvent(posType, response);
+            if (ResponseEvent != null)
+                ResponseEvent(posType, response);
         }
 
         /// <summary>
-        /// A device that was never set up falls through silently and raises no ResponseEvent.
+        /// A device that this PosManager has not set up is reported as a failed response.
         /// </summary>
         private void InternalPurchase(PosType posType, decimal amount)
         {
@@ -344,16 +345,17 @@ namespace PosManager
             {
                 switch (posType)
                 {
-                    case PosType.BankParsian: if (bankParsian != null) bankParsian.PurchaseAsync(amount); break;
-                    case PosType.BankShahr: if (bankShahr != null) bankShahr.PurchaseAsync(amount); break;
-                    case PosType.IranKish: if (iranKish != null) iranKish.PurchaseAsync(amount); break;
-                    case PosType.BankSaman: if (bankSaman != null) bankSaman.PurchaseAsync(amount); break;
-                    case PosType.BankSepah: if (bankSepah != null) bankSepah.PurchaseAsync(amount); break;
-                    case PosType.BankMellat: if (bankMellat != null) bankMellat.PurchaseAsync(amount); break;
-                    case PosType.BankMelli: if (bankMelli != null) bankMelli.PurchaseAsync(amount); break;
-                    case PosType.BankAyandeh: if (bankAyandeh != null) bankAyandeh.PurchaseAsync(amount); break;
+                    case PosType.BankParsian: if (bankParsian != null) { bankParsian.PurchaseAsync(amount); return; } break;
+                    case PosType.BankShahr: if (bankShahr != null) { bankShahr.PurchaseAsync(amount); return; } break;
+                    case PosType.IranKish: if (iranKish != null) { iranKish.PurchaseAsync(amount); return; } break;
+                    case PosType.BankSaman: if (bankSaman != null) { bankSaman.PurchaseAsync(amount); return; } break;
+                    case PosType.BankSepah: if (bankSepah != null) { bankSepah.PurchaseAsync(amount); return; } break;
+                    case PosType.BankMellat: if (bankMellat != null) { bankMellat.PurchaseAsync(amount); return; } break;
+                    case PosType.BankMelli: if (bankMelli != null) { bankMelli.PurchaseAsync(amount); return; } break;
+                    case PosType.BankAyandeh: if (bankAyandeh != null) { bankAyandeh.PurchaseAsync(amount); return; } break;
                 }
                 posResponse.PosType = posType;
+                throw new InvalidOperationException(posType + " is not set up on this PosManager");
             }
             catch (Exception ex)
             {
