@@ -84,10 +84,9 @@ namespace PosManager
             // The flag is set on the worker thread, so two quick PurchaseAsync calls can both see
             // it false before either sets it.
             busyState[posType] = true;
+            // Bank_ResponseEvent clears the flag, so a device that answers later from its own
+            // thread stays busy until it has answered.
             InternalPurchase(posType, amount);
-            // Not in a finally, but InternalPurchase catches every exception, so the flag is still
-            // cleared.
-            busyState[posType] = false;
         }
 
         /// <summary>
@@ -321,14 +320,22 @@ namespace PosManager
 
         /// <summary>
         /// Every device response, and every caught failure, passes through here before reaching the
-        /// caller. It runs on the worker thread.
+        /// caller. It runs on the worker thread, or on the device library's own thread for devices
+        /// that answer later, and frees the device once the caller has had the response.
         /// </summary>
         private void Bank_ResponseEvent(PosType posType, Response response)
         {
             _posType = null;
             response.PosType = posType;
-            if (ResponseEvent != null)
-                ResponseEvent(posType, response);
+            try
+            {
+                if (ResponseEvent != null)
+                    ResponseEvent(posType, response);
+            }
+            finally
+            {
+                busyState[posType] = false;
+            }
         }
 
         /// <summary>

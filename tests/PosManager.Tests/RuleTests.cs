@@ -169,24 +169,61 @@ namespace PosManager.Tests
             }
         }
 
-        [Fact]
-        public void PurchaseAsync_refuses_a_second_purchase_on_a_busy_device()
+        /// <summary>BankParsian answers before its PurchaseAsync returns; BankMelli's library answers later, from its own thread.</summary>
+        public static TheoryData<PosType, Action<PosManager, string>> BusyDevice()
+        {
+            return new TheoryData<PosType, Action<PosManager, string>>
+            {
+                { PosType.BankParsian, (m, port) => m.SetupBankParsianPos(port, 5) },
+                { PosType.BankMelli, (m, port) => m.SetupBankMelliPos(port, "115200", 5000) },
+            };
+        }
+
+        [Theory]
+        [MemberData(nameof(BusyDevice))]
+        public void PurchaseAsync_refuses_a_second_purchase_on_a_busy_device(PosType posType, Action<PosManager, string> setup)
         {
             using (var rig = new Rig(delay: 1500))
             {
                 var manager = new PosManager();
-                manager.SetupBankParsianPos(rig.Pc, 5);
+                setup(manager, rig.Pc);
                 Response response = null;
                 var done = new ManualResetEvent(false);
                 manager.ResponseEvent += (type, r) => { response = r; done.Set(); };
 
-                Assert.True(manager.PurchaseAsync(PosType.BankParsian, 15000));
+                Assert.True(manager.PurchaseAsync(posType, 15000));
                 Thread.Sleep(500);
-                Assert.False(manager.PurchaseAsync(PosType.BankParsian, 20000));
+                Assert.False(manager.PurchaseAsync(posType, 20000));
 
                 Assert.True(done.WaitOne(10000));
                 Assert.True(response.Success);
                 Assert.Equal(15000, response.Amount);
+            }
+        }
+
+        [Fact]
+        public void Device_is_free_again_after_the_response_handler_throws()
+        {
+            using (var rig = new Rig())
+            {
+                var manager = new PosManager();
+                manager.SetupBankParsianPos(rig.Pc, 5);
+                int calls = 0;
+                var thrown = new ManualResetEvent(false);
+                // Throws for the response and again for the failed response that reports the first throw.
+                manager.ResponseEvent += (type, r) =>
+                {
+                    if (++calls > 2)
+                        return;
+                    if (calls == 2)
+                        thrown.Set();
+                    throw new InvalidOperationException("The till could not show the response");
+                };
+
+                Assert.True(manager.PurchaseAsync(PosType.BankParsian, 15000));
+                Assert.True(thrown.WaitOne(10000));
+                Thread.Sleep(500);
+                Assert.True(Rig.Purchase(manager, PosType.BankParsian).Success);
             }
         }
     }
