@@ -60,7 +60,10 @@ namespace PosManager
         private void Initialize()
         {
 
-            // A new client is created and its handlers are attached on every purchase.
+            // A new client is created and its handlers are attached on every purchase; the previous
+            // one is disposed first, so that its link does not hold the port.
+            if (_posClient != null)
+                _posClient.Dispose();
             _posClient = new PosClientBase();
             _posClient.CardSwiped += _PosClient_CardSwiped;
             _posClient.PosResultReceived += _PosClient_PosResultReceived;
@@ -80,7 +83,8 @@ namespace PosManager
             {
                 initialized = _posClient.Init(accountType, clientLanguage, portName);
             }
-            _posClient.WaitForPos();
+            if (initialized)
+                _posClient.WaitForPos();
         }
 
 
@@ -112,7 +116,10 @@ namespace PosManager
 
             // This blocks for up to the timeout. On a null result, an empty Response with Success
             // false is still raised.
-            posResultEventArgs = _posClient.BlockingTransaction(parameters, printItems, timeout);
+            if (initialized)
+                posResultEventArgs = _posClient.BlockingTransaction(parameters, printItems, timeout);
+            else
+                response.ErrorDescription = "ارتباط با کارت خوان برقرار نشد ، لطفا تنظیمات و ارتباط را چک کنید";
 
             if (posResultEventArgs != null)
             {
