@@ -79,6 +79,8 @@ namespace PosManager
             catch
             {
                 response.ErrorDescription = string.Format("پورت {0} باز نشد", comPortName);
+                ResponseEvent(PosType.BankParsian, response);
+                return;
             }
 
             try
@@ -136,9 +138,10 @@ namespace PosManager
             }
             catch (Exception e)
             {
-                // Only a timeout gets a message, and it is recognised by its English text. Any
-                // other exception returns an empty response with Success false.
-                if (e.Message.Contains("The operation has timed out."))
+                // Only a timeout gets a message, recognised by its type so that a localized
+                // runtime's text does not hide it. Any other exception returns an empty response
+                // with Success false.
+                if (e is TimeoutException)
                 {
                     response.ErrorDescription = "تراکنش انجام نشد ، بازه زمانی انجام تراکنش پایان یافته است";
                 }
