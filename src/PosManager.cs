@@ -76,7 +76,7 @@ namespace PosManager
         private void background_DoWork(object sender, DoWorkEventArgs e)
         {
             var args = (System.Array)e.Argument;
-            var posType = (PosType)(Enum)args.GetValue(0);
+            var posType = (PosType)args.GetValue(0);
             // Convert.ToInt32 rounds the decimal to the nearest whole number, half to even, so
             // 1000.5 becomes 1000 and fractions of a rial are lost.
             int amount = Convert.ToInt32(args.GetValue(1));
@@ -361,12 +361,10 @@ namespace PosManager
                     case PosType.BankMelli: if (bankMelli != null) { bankMelli.PurchaseAsync(amount); return; } break;
                     case PosType.BankAyandeh: if (bankAyandeh != null) { bankAyandeh.PurchaseAsync(amount); return; } break;
                 }
-                posResponse.PosType = posType;
                 throw new InvalidOperationException(posType + " is not set up on this PosManager");
             }
             catch (Exception ex)
             {
-                posResponse.ErrorCode = -9999;
                 posResponse.ErrorDescription = "پرداخت با کارت به دلیل مشکلات بوجود آمده انجام نشد" + Environment.NewLine + ex.Message;
                 // Exceptions from a device, including ones thrown from the caller's own handler,
                 // are reported as a failed response instead of ending the worker.
