@@ -83,8 +83,6 @@ namespace PosManager
                     identifier = "";
             }
 
-            XmlTextReader textReader = new XmlTextReader(new StringReader(responseString));
-
             // A text element missing from the reply, as in a refusal without card or reference,
             // is left null; Amount and RespCode must be present and parse as integers.
             posResponse.ReferenseNumber = (string)list["RRN"];
