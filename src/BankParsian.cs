@@ -85,8 +85,6 @@ namespace PosManager
 
             try
             {
-
-                buffer = Encoding.GetEncoding(1256).GetBytes(btlv.ToString().Length.ToString().PadLeft(4, '0') + btlv);
                 // Discarding stale bytes makes the next read start at a fresh length header.
                 serialPort.DiscardInBuffer();
                 serialPort.DiscardOutBuffer();
