@@ -101,6 +101,7 @@ namespace PosManager
             {
                 try
                 {
+                    response = new Response();
                     // CreatePcPosObject builds the object only when it is null, so OnSaleResult is
                     // subscribed only once.
                     CreatePcPosObject();
@@ -116,7 +117,6 @@ namespace PosManager
                     PcPos.ResponseTimeOut = responseTimeout;
                     PcPos.ComPortName = portName;
                     PcPos.ConnectionType = PcPosConnectionType.Com;
-                    response = new Response();
                     // This returns before the terminal answers. The result is delivered to
                     // PcPos_OnSaleResult.
                     PcPos.AsyncSaleTransaction();
